@@ -1,0 +1,31 @@
+using System.IdentityModel.Selectors;
+using System.ServiceModel.Description;
+
+using Telvovio.General.WcfInterface;
+
+namespace Telvovio.General.WcfService
+{
+	/// <summary>
+	/// Spécialisation d'un sous-système d'authentification associé à un service Wcf pour un jeton de type=UsernameToken et mode={http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordDigest}.
+	/// </summary>
+	public class GPasswordDigestCredentials : ServiceCredentials
+	{
+		/// <summary>
+		/// Crée un gestionnaire de jeton à partir du sous-système d'authentification associé.
+		/// </summary>
+		/// <returns>Gestionnaire créé.</returns>
+		public override SecurityTokenManager CreateSecurityTokenManager()
+		{
+			return new GPasswordDigestTokenManager(this);
+		}
+
+		/// <summary>
+		/// Clone le sous-système d'authentification associé.
+		/// </summary>
+		/// <returns>Sous-système cloné.</returns>
+		protected override ServiceCredentials CloneCore()
+		{
+			return new GPasswordDigestCredentials();
+		}
+	}
+}
