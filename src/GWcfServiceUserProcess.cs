@@ -23,6 +23,7 @@ using Telvovio.General.WcfInterface;
 using Telvovio.General.ApplicationInterface;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
+using OperationContext = System.ServiceModel.OperationContext;
 
 namespace Telvovio.General.WcfService
 {
