@@ -201,7 +201,7 @@ namespace Telvovio.General.WcfService
             if (cachedSessionInfo == null)
             {
                 result = AuthorizationProvider.Authorize(out sessionInfo);
-                if (result == GCommon.AuthorizationResult.Success && sessionInfo != null && sessionInfo.Length > 0 && !UserProcess.EndSession)
+                if (result == GCommon.AuthorizationResult.Granted && sessionInfo != null && sessionInfo.Length > 0 && !UserProcess.EndSession)
                 {
                     if (UseAuthorizeLock)
                     {
@@ -219,7 +219,7 @@ namespace Telvovio.General.WcfService
             else
             {
                 sessionInfo = new IGSessionInfo[] { cachedSessionInfo };
-                result = GCommon.AuthorizationResult.Success;
+                result = GCommon.AuthorizationResult.Granted;
                 m_bAuthorizationFromCache = true;
             }
 
