@@ -1,5 +1,6 @@
 using System.IdentityModel.Selectors;
 using System.ServiceModel.Description;
+using System.ServiceModel.Security;
 
 using Telvovio.General.WcfInterface;
 
@@ -10,6 +11,15 @@ namespace Telvovio.General.WcfService
 	/// </summary>
 	public class GPasswordDigestCredentials : ServiceCredentials
 	{
+		/// <summary>
+		/// Plain UserName tokens go to GUserNamePasswordValidator (the process checks the password) instead of Windows.
+		/// </summary>
+		public GPasswordDigestCredentials()
+		{
+			UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
+			UserNameAuthentication.CustomUserNamePasswordValidator = new GUserNamePasswordValidator();
+		}
+
 		/// <summary>
 		/// Crée un gestionnaire de jeton à partir du sous-système d'authentification associé.
 		/// </summary>

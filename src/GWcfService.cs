@@ -601,7 +601,10 @@ namespace Telvovio.General.WcfService
 				reader.ReadStartElement();
 
 				// Nahrazení textu bez entit
-				return reader.Value;
+				string value = reader.Value;
+				// Mono reports an unknown entity as a node of its own instead of failing, so text that
+				// is not read as one text node is left unchanged as well.
+				if (!reader.Read() || reader.NodeType == XmlNodeType.EndElement) return value;
 			}
 			catch (Exception)
 			{

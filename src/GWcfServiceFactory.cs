@@ -86,6 +86,9 @@ namespace Telvovio.General.WcfService {
 // パラメータの確認
 				Initialize(serviceClassName);
 				ServiceHost serviceHost = OnCreateServiceHost(ServiceType, baseAddresses);
+				// Mono applies no IServiceBehavior attribute of the service class but [ServiceBehavior], so the
+				// message inspector's behaviour is added to the description when it is missing.
+				if (serviceHost.Description.Behaviors.Find<GWcfServiceBehavior>() == null) serviceHost.Description.Behaviors.Add(new GWcfServiceBehavior());
 // サービスエンドポイントの設定
 				if (serviceHost.Description.Endpoints.Count == 0) {
 					bool useHttp = false;

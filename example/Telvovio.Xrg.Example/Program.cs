@@ -38,7 +38,8 @@ namespace Telvovio.Xrg.Example {
 			program.m_oHost = new GWcfServiceFactory().CreateServiceHost(typeof(XrgExample).FullName, new[] { new Uri(baseAddress) });
 			program.m_oHost.Open();
 			program.m_oWsdlListener = new HttpListener();
-			program.m_oWsdlListener.Prefixes.Add(program.WsdlUrl);
+			// Mono binds the service host to every address of its port: the listener of wsdl.ashx does the same to share it.
+			program.m_oWsdlListener.Prefixes.Add(new UriBuilder(program.WsdlUrl) { Host = "*" }.ToString());
 			program.m_oWsdlListener.Start();
 			program.m_oWsdlListener.BeginGetContext(program.ServeWsdl, null);
 			return program;

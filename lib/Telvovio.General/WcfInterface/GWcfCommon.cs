@@ -41,17 +41,18 @@ namespace Telvovio.General.WcfInterface {
 		public static Binding GetBinding(bool isClient, GCommon.AuthenticationType authenticationType, TransportSecurityType transportSecurity,
 			bool useHttps, bool disableRequestSecurity, bool useCustomEncoder, bool archiveRawData, string archivePath, int maxMessageSize,
 			bool useMtom, string mtomPath) {
-			CustomBinding binding = new CustomBinding();
+			BindingElementCollection elements = new BindingElementCollection();
 			if (!disableRequestSecurity && authenticationType.In(GCommon.AuthenticationType.Sql, GCommon.AuthenticationType.Ldap))
-				binding.Elements.Add(CreateUserNameSecurity(!useHttps));
-			binding.Elements.Add(useCustomEncoder ? new GMessageEncodingBindingElement(false, isClient, archiveRawData, archivePath, maxMessageSize, useMtom, mtomPath)
+				elements.Add(CreateUserNameSecurity(!useHttps));
+			elements.Add(useCustomEncoder ? new GMessageEncodingBindingElement(false, isClient, archiveRawData, archivePath, maxMessageSize, useMtom, mtomPath)
 				: CreateEncodingElement(false, useMtom, maxMessageSize));
 			HttpTransportBindingElement transport = useHttps ? new HttpsTransportBindingElement() : new HttpTransportBindingElement();
 			transport.MaxReceivedMessageSize = GetMaxMessageSize(maxMessageSize);
 			transport.MaxBufferSize = (int)Math.Min(int.MaxValue, transport.MaxReceivedMessageSize);
 			transport.AuthenticationScheme = GetAuthenticationScheme(authenticationType, transportSecurity);
-			binding.Elements.Add(transport);
-			return binding;
+			elements.Add(transport);
+			// Mono 6.8 takes a CustomBinding's scheme from the elements given to its constructor.
+			return new CustomBinding(elements);
 		}
 
 		/// <summary>The encoding element of a binding: web (JSON/XML) in REST mode, else SOAP 1.1 text or MTOM, with the largest reader quotas.</summary>
