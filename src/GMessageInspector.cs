@@ -30,16 +30,26 @@ namespace Telvovio.General.WcfService
         return null;
       }
 
+      MessageBuffer requestBuffer = null;
+      try
+      {
       GWcfServiceUserProcess userProcess = UserProcess;
       userProcess.IsCors = isCors;
       userProcess.Initialize();
       CopyTempFiles(message, userProcess);
-      MessageBuffer requestBuffer = userProcess.PrepareRequestBuffer(message);
+      requestBuffer = userProcess.PrepareRequestBuffer(message);
       userProcess.ParseSoapHeaders(requestBuffer, message.Version.Envelope);
       XPathNavigator navRequest = userProcess.ParseRequestData(requestBuffer, message.Version.Envelope);
       userProcess.CheckSecureConnection();
       userProcess.ValidateRequestData(navRequest);
       message = requestBuffer.CreateMessage();
+      }
+      catch (Exception exc) when (GMonoDeferredFault.IsMono)
+      {
+        // Mono sends no reply for an exception thrown here: the operation's invoker throws it instead.
+        GMonoDeferredFault.Defer(exc);
+        if (requestBuffer != null) message = requestBuffer.CreateMessage();
+      }
       return null;
     }
 

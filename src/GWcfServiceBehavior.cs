@@ -31,6 +31,7 @@ namespace Telvovio.General.WcfService
           foreach (System.ServiceModel.Dispatcher.EndpointDispatcher ep in channelDispatcher.Endpoints)
           {
             ep.DispatchRuntime.MessageInspectors.Add(messageInspector);
+            if (GMonoDeferredFault.IsMono) GMonoDeferredFault.Install(ep.DispatchRuntime);
           }
         }
       }

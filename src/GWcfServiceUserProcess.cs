@@ -2154,7 +2154,8 @@ namespace Telvovio.General.WcfService
 					XmlSchemaSet xmlSchemaSet = GetRequestSchema();
 					if (xmlSchemaSet != null)
                     {
-						using (XmlReader reader = navigator.ReadSubtree())
+						// Mono's message navigator gives a null BaseURI, which Mono's validating reader refuses.
+						using (XmlReader reader = navigator.BaseURI != null ? navigator.ReadSubtree() : XmlReader.Create(new StringReader(navigator.OuterXml)))
 						{
 							Validate(reader, xmlSchemaSet, OnValidateRequestEvent);
 						}
@@ -2179,7 +2180,8 @@ namespace Telvovio.General.WcfService
 				if (ResponseXmlExpected)
                 {
 					bool dataExists = false;
-					using (XmlDictionaryReader reader = message.GetReaderAtBodyContents())
+					// Mono's body reader starts at depth 0, not at the body's depth 2: there the envelope is read whole.
+					using (XmlDictionaryReader reader = GMonoDeferredFault.IsMono ? XmlDictionaryReader.CreateDictionaryReader(XmlReader.Create(new StringReader(message.ToString()), new XmlReaderSettings { IgnoreWhitespace = true })) : message.GetReaderAtBodyContents())
 					{
 						while (reader.Read())
                         {

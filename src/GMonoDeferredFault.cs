@@ -1,0 +1,85 @@
+using System;
+using System.Reflection;
+using System.ServiceModel;
+using System.ServiceModel.Dispatcher;
+
+namespace Telvovio.General.WcfService
+{
+	/// <summary>
+	/// Mono 6.8 sends no reply for an exception that a message inspector throws (its error chain runs before an
+	/// operation is selected). There the inspector's exception is kept in the operation context and thrown by the
+	/// operation's invoker instead, whose exceptions Mono hands to the error handler's ProvideFault as .NET does.
+	/// </summary>
+	internal class GMonoDeferredFault : IOperationInvoker, IExtension<OperationContext>, IGObject
+	{
+		/// <summary>
+		/// True when running on Mono.
+		/// </summary>
+		internal static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
+		private readonly IOperationInvoker m_oInvoker;
+		private readonly Exception m_oException;
+
+		private GMonoDeferredFault(IOperationInvoker invoker, Exception exception)
+		{
+			m_oInvoker = invoker;
+			m_oException = exception;
+		}
+
+		/// <summary>
+		/// Keeps the exception of the current call for the invoker.
+		/// </summary>
+		internal static void Defer(Exception exception)
+		{
+			OperationContext.Current.Extensions.Add(new GMonoDeferredFault(null, exception));
+		}
+
+		/// <summary>
+		/// Puts a deferring invoker before every operation's invoker of the dispatcher.
+		/// </summary>
+		internal static void Install(DispatchRuntime dispatchRuntime)
+		{
+			foreach (DispatchOperation operation in dispatchRuntime.Operations)
+			{
+				operation.Invoker = new GMonoDeferredFault(operation.Invoker, null);
+			}
+		}
+
+		/// <summary>
+		/// Throws the deferred exception of the call, as an operation's exception; else invokes the operation.
+		/// </summary>
+		public object Invoke(object instance, object[] inputs, out object[] outputs)
+		{
+			GMonoDeferredFault deferred = OperationContext.Current?.Extensions.Find<GMonoDeferredFault>();
+			if (deferred != null)
+			{
+				throw new TargetInvocationException(deferred.m_oException);
+			}
+			return m_oInvoker.Invoke(instance, inputs, out outputs);
+		}
+
+		/// <summary>
+		/// Inputs of the operation.
+		/// </summary>
+		public object[] AllocateInputs() { return m_oInvoker.AllocateInputs(); }
+
+		/// <summary>
+		/// Begins an asynchronous operation.
+		/// </summary>
+		public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state) { return m_oInvoker.InvokeBegin(instance, inputs, callback, state); }
+
+		/// <summary>
+		/// Ends an asynchronous operation.
+		/// </summary>
+		public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result) { return m_oInvoker.InvokeEnd(instance, out outputs, result); }
+
+		/// <summary>
+		/// As the operation's invoker.
+		/// </summary>
+		public bool IsSynchronous { get { return m_oInvoker.IsSynchronous; } }
+
+		void IExtension<OperationContext>.Attach(OperationContext owner) { }
+
+		void IExtension<OperationContext>.Detach(OperationContext owner) { }
+	}
+}
