@@ -25,7 +25,7 @@ namespace Telvovio.General.WcfService.Tests {
 		private static readonly string s_sSettingsFile = Path.Combine(s_sBaseDirectory, "etc", "XRGEXA01.cfg");
 		private static readonly string s_sSettings = File.ReadAllText(s_sSettingsFile);
 		private static readonly string s_sLogFile = Path.Combine(s_sBaseDirectory, "log", "server.log");
-		private static int s_nPort = 18200;
+		private static int s_nPort = new Random().Next(20000, 40000);
 		private readonly Program m_oProgram;
 		private readonly int m_nLogLines;
 		private readonly HttpClient m_oClient = new HttpClient();
