@@ -33,6 +33,8 @@ namespace Telvovio.General.WcfService
       MessageBuffer requestBuffer = null;
       try
       {
+      // Mono selects a web operation only after the inspectors: its name is asked for here (GMonoWeb).
+      if (GMonoDeferredFault.IsMono) GMonoWeb.NameOperation(message);
       GWcfServiceUserProcess userProcess = UserProcess;
       userProcess.IsCors = isCors;
       userProcess.Initialize();
@@ -64,6 +66,7 @@ namespace Telvovio.General.WcfService
           userProcess = UserProcess;
           if (userProcess.IsInitialized)
           {
+            if (GMonoDeferredFault.IsMono) GMonoWeb.SetDefaultStatus(message);
             MessageBuffer responseBuffer = message.CreateBufferedCopy(int.MaxValue);
 
             // validate smart

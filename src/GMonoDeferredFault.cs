@@ -55,6 +55,13 @@ namespace Telvovio.General.WcfService
 			{
 				throw new TargetInvocationException(deferred.m_oException);
 			}
+			// Mono's web operation selector falls back to the URI template of another HTTP method, so a CORS
+			// preflight (OPTIONS) selects the POST operation, which .NET never selects for it: it is not invoked.
+			if (OperationContext.Current?.Extensions.Find<GCorsPreflight>() != null)
+			{
+				outputs = new object[0];
+				return null;
+			}
 			return m_oInvoker.Invoke(instance, inputs, out outputs);
 		}
 

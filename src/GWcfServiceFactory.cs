@@ -651,7 +651,10 @@ namespace Telvovio.General.WcfService {
 			try {
 				// For None, Certificate and Gss, HTTP stays unsecured and HTTPS uses transport
 				// security with no client credential.
-				if (AuthenticationType.In(GCommon.AuthenticationType.None, GCommon.AuthenticationType.Certificate, GCommon.AuthenticationType.Gss)) {
+				// Anonymous, Sql and Ldap carry no transport credential either: SQL and LDAP logins come in the
+				// REST header (GWcfServiceUserProcess.GetRestSecurityToken).
+				if (AuthenticationType.In(GCommon.AuthenticationType.None, GCommon.AuthenticationType.Certificate, GCommon.AuthenticationType.Gss,
+					GCommon.AuthenticationType.Anonymous, GCommon.AuthenticationType.Sql, GCommon.AuthenticationType.Ldap)) {
 
 					if (useHttps) {
 						binding.Security.Mode = WebHttpSecurityMode.Transport;

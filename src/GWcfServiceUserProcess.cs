@@ -1659,6 +1659,7 @@ namespace Telvovio.General.WcfService
 					{
 						// Same "Binary" case as in ReadRestRequestData. The base64 content is the
 						// raw payload and is written out as UTF-8 text.
+						reader.MoveToContent(); // Mono's GetReaderAtBodyContents starts before the body's element.
 						if (reader.LocalName == m_csBinaryElementName)
 						{
 							reader.ReadStartElement(m_csBinaryElementName);
@@ -2722,6 +2723,7 @@ namespace Telvovio.General.WcfService
 			try
 			{
 				XPathDocument document;
+				reader.MoveToContent(); // Mono's GetReaderAtBodyContents starts before the body's element.
 				if (reader.LocalName == m_csBinaryElementName)
 				{
 					reader.ReadStartElement(m_csBinaryElementName);
@@ -3340,6 +3342,8 @@ namespace Telvovio.General.WcfService
 				if (AuthenticationType.In(GCommon.AuthenticationType.Sql, GCommon.AuthenticationType.Ldap) && Configuration.GetParameter(GApplicationCommon.CheckSecureConnection, true))
 				{
 					OperationContext context = OperationContext.Current;
+					// Mono's ServiceSecurityContext throws where the message has no security property; .NET gives null there.
+					if (GMonoDeferredFault.IsMono && context != null && !context.IncomingMessageProperties.ContainsKey("Security")) context = null;
 					// With SQL or LDAP over plain HTTP, a lone authorization policy that is not a
 					// password-digest policy means a clear-text password travelled unencrypted,
 					// which is refused.

@@ -16,6 +16,7 @@ namespace Telvovio.General.WcfInterface {
 		private readonly bool m_bIsClient;
 		private readonly bool m_bArchiveRawData;
 		private readonly bool m_bBufferMtom;
+		private readonly bool m_bMonoWeb;
 
 		/// <summary>Name of the message property with the path of the raw request file.</summary>
 		public static string RawRequestFile => "RawRequestFile";
@@ -28,6 +29,7 @@ namespace Telvovio.General.WcfInterface {
 			m_bIsClient = isClient;
 			m_bArchiveRawData = archiveRawData && !string.IsNullOrEmpty(archivePath);
 			m_bBufferMtom = useMtom && !string.IsNullOrEmpty(mtomPath);
+			m_bMonoWeb = !isClient && inner.MessageVersion == MessageVersion.None && Type.GetType("Mono.Runtime") != null;
 		}
 
 		/// <summary>Content type of the inner encoder.</summary>
@@ -55,6 +57,50 @@ namespace Telvovio.General.WcfInterface {
 
 		/// <summary>Reads a streamed message, keeping its raw copy as asked.</summary>
 		public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType) {
+			return m_bMonoWeb ? ReadMonoWebMessage(stream, maxSizeOfHeaders, contentType) : ReadStreamedMessage(stream, maxSizeOfHeaders, contentType);
+		}
+
+		// Mono 6.8 differs from .NET in three ways here: it hands an empty web request to the encoder too (.NET makes an
+		// empty message of it itself); its web encoder throws for a body it cannot read, which stops Mono's listener or
+		// ends the process; and its raw body (other content types) is a placeholder text where .NET's is the element
+		// "Binary" holding the bytes in base64. So there an empty body gives an empty message, and a raw body, or one the
+		// encoder refuses, is given as .NET gives a raw body.
+		private Message ReadMonoWebMessage(Stream stream, int maxSizeOfHeaders, string contentType) {
+			byte[] body;
+			using (MemoryStream memory = new MemoryStream()) {
+				stream.CopyTo(memory);
+				body = memory.ToArray();
+			}
+			if (body.Length == 0)
+				return Message.CreateMessage(MessageVersion.None, (string)null);
+			Message message;
+			try {
+				message = ReadStreamedMessage(new MemoryStream(body), maxSizeOfHeaders, contentType);
+			} catch (Exception) {
+				message = ReadStreamedMessage(new MemoryStream(body), maxSizeOfHeaders, "application/octet-stream");
+			}
+			if (!message.Properties.TryGetValue(WebBodyFormatMessageProperty.Name, out object format) || ((WebBodyFormatMessageProperty)format).Format != WebContentFormat.Raw)
+				return message;
+			Message binary = Message.CreateMessage(MessageVersion.None, null, new BinaryBodyWriter(body));
+			binary.Properties.CopyProperties(message.Properties);
+			return binary;
+		}
+
+		private class BinaryBodyWriter : BodyWriter {
+			private readonly byte[] m_aBody;
+
+			public BinaryBodyWriter(byte[] body) : base(true) {
+				m_aBody = body;
+			}
+
+			protected override void OnWriteBodyContents(System.Xml.XmlDictionaryWriter writer) {
+				writer.WriteStartElement("Binary");
+				writer.WriteBase64(m_aBody, 0, m_aBody.Length);
+				writer.WriteEndElement();
+			}
+		}
+
+		private Message ReadStreamedMessage(Stream stream, int maxSizeOfHeaders, string contentType) {
 			if (!m_bArchiveRawData && !IsMtomToFile(contentType))
 				return m_oInner.ReadMessage(stream, maxSizeOfHeaders, contentType);
 			string file = WriteTempFile(stream.CopyTo);
