@@ -3343,7 +3343,8 @@ namespace Telvovio.General.WcfService
 					// With SQL or LDAP over plain HTTP, a lone authorization policy that is not a
 					// password-digest policy means a clear-text password travelled unencrypted,
 					// which is refused.
-					if (context != null && context.ServiceSecurityContext != null && context.ServiceSecurityContext.AuthorizationPolicies != null && context.ServiceSecurityContext.AuthorizationPolicies.Count == 1 && context.ServiceSecurityContext.AuthorizationPolicies[0] as GPasswordDigestAuthorizationPolicy == null)
+					// Mono's ServiceSecurityContext throws NullReferenceException where .NET gives null: without a security property.
+					if (context != null && (!GMonoDeferredFault.IsMono || context.IncomingMessageProperties.Security != null) && context.ServiceSecurityContext != null && context.ServiceSecurityContext.AuthorizationPolicies != null && context.ServiceSecurityContext.AuthorizationPolicies.Count == 1 && context.ServiceSecurityContext.AuthorizationPolicies[0] as GPasswordDigestAuthorizationPolicy == null)
                     {
 						throw new GException(23200045, ThisAssembly);
                     }
@@ -3577,7 +3578,8 @@ namespace Telvovio.General.WcfService
                         {
 							userName = HttpContext.Current.User.Identity.Name;
 						}
-                        else if (context != null && context.ServiceSecurityContext != null && context.ServiceSecurityContext.PrimaryIdentity != null && context.ServiceSecurityContext.PrimaryIdentity.IsAuthenticated)
+                        // Mono's ServiceSecurityContext throws NullReferenceException where .NET gives null: without a security property.
+                        else if (context != null && (!GMonoDeferredFault.IsMono || context.IncomingMessageProperties.Security != null) && context.ServiceSecurityContext != null && context.ServiceSecurityContext.PrimaryIdentity != null && context.ServiceSecurityContext.PrimaryIdentity.IsAuthenticated)
                         {
 							userName = context.ServiceSecurityContext.PrimaryIdentity.Name;
                         }
