@@ -203,13 +203,10 @@ namespace Telvovio.General.WcfService
                 result = AuthorizationProvider.Authorize(out sessionInfo);
                 if (result == GCommon.AuthorizationResult.Granted && sessionInfo != null && sessionInfo.Length > 0 && !UserProcess.EndSession)
                 {
+                    // The session is cached in OpenSession, once the process has chosen it (by the request's ixsFun).
                     if (UseAuthorizeLock)
                     {
                         SetCacheItem(m_csAuthorizeLock, GetSessionKey(sessionInfo[0]), m_coAuthorizeLock, true);
-                    }
-                    else
-                    {
-                        SetCacheSessionInfo(sessionInfo[0]);
                     }
                 }
 
@@ -240,7 +237,7 @@ namespace Telvovio.General.WcfService
                 AuthorizationProvider.OpenSession();
 
                 // to avoid concurrency on another Wcf service instance set auth cache session here
-                if (UseAuthorizeLock && !m_bAuthorizationFromCache)
+                if (!m_bAuthorizationFromCache && (UseAuthorizeLock || !UserProcess.EndSession))
                 {
                     SetCacheSessionInfo(new GSessionInfo(UserProcess.SessionInfo));
                 }
