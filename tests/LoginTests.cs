@@ -72,8 +72,8 @@ namespace Telvovio.General.WcfService.Tests {
 
 	/// <summary>
 	/// Opens a service class through GWcfServiceFactory on 127.0.0.1 with the example's stand-in settings and settings
-	/// of the test's own (etc/&lt;Faze&gt;.cfg), an empty authorization cache and an archive in a fresh folder; the
-	/// stand-in's data and the settings file are restored on Dispose.
+	/// of the test's own (etc/&lt;Faze&gt;.cfg), an empty authorization cache and an archive in a fresh folder (a REST
+	/// host is only built); the stand-in's data and the settings file are restored on Dispose.
 	/// </summary>
 	internal sealed class ServiceStand : IDisposable {
 		private static readonly string s_sBaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
@@ -102,7 +102,7 @@ namespace Telvovio.General.WcfService.Tests {
 			File.WriteAllLines(m_sSettingsFile, new[] { "[MainConfigGroup]", "Archive-path=" + ArchivePath }.Concat(s_asStubSettings).Concat(settings));
 			foreach (string key in MemoryCache.Default.Select(i => i.Key).Where(k => k.StartsWith("Auth")).ToArray()) MemoryCache.Default.Remove(key);
 			m_oHost = factory.CreateServiceHost(service.FullName, new[] { new Uri(Url) });
-			if (m_oHost.Description.Endpoints.Count > 0) m_oHost.Open();
+			if (m_oHost.Description.Endpoints.Count > 0 && !settings.Contains("Rest-mode=true")) m_oHost.Open();
 		}
 
 		/// <summary>The host, opened when it has endpoints.</summary>
