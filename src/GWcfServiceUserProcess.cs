@@ -3347,8 +3347,7 @@ namespace Telvovio.General.WcfService
 					// With SQL or LDAP over plain HTTP, a lone authorization policy that is not a
 					// password-digest policy means a clear-text password travelled unencrypted,
 					// which is refused.
-					// Mono's ServiceSecurityContext throws NullReferenceException where .NET gives null: without a security property.
-					if (context != null && (!GMonoDeferredFault.IsMono || context.IncomingMessageProperties.Security != null) && context.ServiceSecurityContext != null && context.ServiceSecurityContext.AuthorizationPolicies != null && context.ServiceSecurityContext.AuthorizationPolicies.Count == 1 && context.ServiceSecurityContext.AuthorizationPolicies[0] as GPasswordDigestAuthorizationPolicy == null)
+					if (context != null && context.ServiceSecurityContext != null && context.ServiceSecurityContext.AuthorizationPolicies != null && context.ServiceSecurityContext.AuthorizationPolicies.Count == 1 && context.ServiceSecurityContext.AuthorizationPolicies[0] as GPasswordDigestAuthorizationPolicy == null)
                     {
 						throw new GException(23200045, ThisAssembly);
                     }
