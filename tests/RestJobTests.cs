@@ -161,13 +161,14 @@ namespace Telvovio.General.WcfService.Tests {
 		}
 
 		[Theory]
-		[InlineData("true", false)]
-		[InlineData("false", true)]
-		public void SqlLoginsInTheRestHeaderOpenTheirSession(string requestSecurity, bool passwordText) {
-			using (ExampleHost host = new ExampleHost(Rest, "Authentication-type=Sql", "Request-security=" + requestSecurity)) {
-				XElement reply = Call(host, "Ws-info", WsInfo(Credentials("demo", "Demo.1234", passwordText)));
+		[InlineData("Sql", "true", false, "Demo.1234", "DEMOEXT00001")]
+		[InlineData("Sql", "false", true, "Demo.1234", "DEMOEXT00001")]
+		[InlineData("Ldap", "false", true, "Ldap.1234", "ANONEXT00001")]
+		public void SqlAndLdapLoginsInTheRestHeaderOpenTheirSession(string authenticationType, string requestSecurity, bool passwordText, string password, string ixsExt) {
+			using (ExampleHost host = new ExampleHost(Rest, "Authentication-type=" + authenticationType, "Request-security=" + requestSecurity)) {
+				XElement reply = Call(host, "Ws-info", WsInfo(Credentials("demo", password, passwordText)));
 				Assert.Equal("demo", (string)reply.Element("Xrg").Element("WsInfo").Element("item").Element("Login"));
-				Assert.Equal("DEMOEXT00001", (string)reply.Element("Xrg").Element("Atribut_Xrg_IxsExt"));
+				Assert.Equal(ixsExt, (string)reply.Element("Xrg").Element("Atribut_Xrg_IxsExt"));
 			}
 		}
 
