@@ -3577,12 +3577,13 @@ namespace Telvovio.General.WcfService
 
 					default:
                         OperationContext context = OperationContext.Current;
+						// Mono's ServiceSecurityContext throws where the message has no security property; .NET gives null there.
+						if (GMonoDeferredFault.IsMono && context != null && !context.IncomingMessageProperties.ContainsKey("Security")) context = null;
 						if (HttpContext.Current != null && HttpContext.Current.User != null && HttpContext.Current.User.Identity.IsAuthenticated)
                         {
 							userName = HttpContext.Current.User.Identity.Name;
 						}
-                        // Mono's ServiceSecurityContext throws NullReferenceException where .NET gives null: without a security property.
-                        else if (context != null && (!GMonoDeferredFault.IsMono || context.IncomingMessageProperties.Security != null) && context.ServiceSecurityContext != null && context.ServiceSecurityContext.PrimaryIdentity != null && context.ServiceSecurityContext.PrimaryIdentity.IsAuthenticated)
+                        else if (context != null && context.ServiceSecurityContext != null && context.ServiceSecurityContext.PrimaryIdentity != null && context.ServiceSecurityContext.PrimaryIdentity.IsAuthenticated)
                         {
 							userName = context.ServiceSecurityContext.PrimaryIdentity.Name;
                         }

@@ -28,12 +28,12 @@ namespace Telvovio.General.Stubs {
 		/// <summary>The database description of a profile.</summary>
 		public void GetProfile(string profileName, out GCommon.DatabaseType databaseType, out string database, out string dataSource, out string description, out GCommon.AuthenticationMode authenticationMode, out GCommon.ProviderType providerType, out bool useUnicode, out bool isAzure, out string providerName) {
 			XElement p = GStubData.Use(m_oProcess, d => GStubData.FindProfile(d, profileName));
-			databaseType = ParseEnum(p.Attr("databaseType"), GCommon.DatabaseType.Unknown);
+			databaseType = GCommon.ParseEnum(p.Attr("databaseType"), true, GCommon.DatabaseType.Unknown);
 			database = p.Attr("database");
 			dataSource = p.Attr("dataSource");
 			description = p.Attr("description");
-			authenticationMode = ParseEnum(p.Attr("authenticationMode"), GCommon.AuthenticationMode.Windows);
-			providerType = ParseEnum(p.Attr("providerType"), GCommon.ProviderType.Natural);
+			authenticationMode = GCommon.ParseEnum(p.Attr("authenticationMode"), true, GCommon.AuthenticationMode.Windows);
+			providerType = GCommon.ParseEnum(p.Attr("providerType"), true, GCommon.ProviderType.Natural);
 			useUnicode = (bool?)p.Attribute("useUnicode") ?? false;
 			isAzure = (bool?)p.Attribute("isAzure") ?? false;
 			providerName = p.Attr("providerName");
@@ -150,8 +150,6 @@ namespace Telvovio.General.Stubs {
 			state.SetAttributeValue(name, n);
 			return n;
 		}
-
-		private static T ParseEnum<T>(string value, T fallback) where T : struct => Enum.TryParse(value, true, out T result) ? result : fallback;
 
 		private static IGSessionInfo ToSessionInfo(XElement s) {
 			GSessionInfo info = new GSessionInfo();
