@@ -57,13 +57,23 @@ namespace Telvovio.General.WcfService.Tests {
 			return LogLines().Skip(m_nLogLines).ToArray();
 		}
 
+		/// <summary>A counter of the stand-in's state (authorized, opened, ended) in its data file.</summary>
+		public static int StubState(string name) {
+			return (int?)XDocument.Load(Path.Combine(s_sBaseDirectory, "etc", "stub-data.xml")).Root.Element("state")?.Attribute(name) ?? 0;
+		}
+
 		/// <summary>Posts a SOAP 1.1 call of an operation: the body is the request element, or nothing.</summary>
 		public XElement Call(string operation, string requestXml, out HttpStatusCode status, string header = "", string query = "") {
-			string envelope = $"<s:Envelope xmlns:s=\"{Soap}\"><s:Header>{header}</s:Header><s:Body><{operation} xmlns=\"{Service}\">"
+			return Call(m_oClient, Url + query, Service.NamespaceName, operation, requestXml, out status, header);
+		}
+
+		/// <summary>Posts a SOAP 1.1 call of an operation of a contract namespace to a URL; gives the body's first element.</summary>
+		public static XElement Call(HttpClient client, string url, string ns, string operation, string requestXml, out HttpStatusCode status, string header = "") {
+			string envelope = $"<s:Envelope xmlns:s=\"{Soap}\"><s:Header>{header}</s:Header><s:Body><{operation} xmlns=\"{ns}\">"
 				+ (requestXml == null ? "" : $"<requestXml>{requestXml}</requestXml>") + $"</{operation}></s:Body></s:Envelope>";
-			HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Url + query) { Content = new StringContent(envelope, Encoding.UTF8, "text/xml") };
-			request.Headers.Add("SOAPAction", $"\"{Service.NamespaceName}/{operation}\"");
-			HttpResponseMessage response = m_oClient.SendAsync(request).Result;
+			HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(envelope, Encoding.UTF8, "text/xml") };
+			request.Headers.Add("SOAPAction", $"\"{ns}/{operation}\"");
+			HttpResponseMessage response = client.SendAsync(request).Result;
 			status = response.StatusCode;
 			return XDocument.Parse(response.Content.ReadAsStringAsync().Result).Root.Element(Soap + "Body").Elements().First();
 		}

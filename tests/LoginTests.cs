@@ -111,9 +111,6 @@ namespace Telvovio.General.WcfService.Tests {
 		/// <summary>The stand-in's data.</summary>
 		public static XElement Data() => XDocument.Load(s_sDataFile).Root;
 
-		/// <summary>A counter of the stand-in's state (authorized, opened, ended).</summary>
-		public static int State(string name) => (int?)Data().Element("state")?.Attribute(name) ?? 0;
-
 		/// <summary>Changes the stand-in's data (restored on Dispose).</summary>
 		public static void ChangeData(Action<XElement> change) {
 			XDocument data = XDocument.Load(s_sDataFile);
@@ -123,13 +120,7 @@ namespace Telvovio.General.WcfService.Tests {
 
 		/// <summary>Posts a SOAP 1.1 call and returns the first element of the body (the response or the fault).</summary>
 		public XElement Call(string ns, string operation, string requestXml, out HttpStatusCode status, string header = "", string query = "") {
-			string envelope = $"<s:Envelope xmlns:s=\"{ExampleHost.Soap}\"><s:Header>{header}</s:Header><s:Body><{operation} xmlns=\"{ns}\">"
-				+ (requestXml == null ? "" : $"<requestXml>{requestXml}</requestXml>") + $"</{operation}></s:Body></s:Envelope>";
-			HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, Url + query) { Content = new StringContent(envelope, Encoding.UTF8, "text/xml") };
-			request.Headers.Add("SOAPAction", $"\"{ns}/{operation}\"");
-			HttpResponseMessage response = m_oClient.SendAsync(request).Result;
-			status = response.StatusCode;
-			return XDocument.Parse(response.Content.ReadAsStringAsync().Result).Root.Element(ExampleHost.Soap + "Body").Elements().First();
+			return ExampleHost.Call(m_oClient, Url + query, ns, operation, requestXml, out status, header);
 		}
 
 		/// <summary>
@@ -269,11 +260,11 @@ namespace Telvovio.General.WcfService.Tests {
 		[InlineData("Auth-cache=false", ";Vydat", 2, 0)]
 		public void SecondLoginIsAuthorizedFromTheCacheUnlessItIsOffOrSessionsEnd(string setting, string request, int authorized, int ended) {
 			using (ServiceStand stand = new ServiceStand(typeof(LoginService), With(Sql, setting))) {
-				int authorizedBefore = ServiceStand.State("authorized"), endedBefore = ServiceStand.State("ended");
+				int authorizedBefore = ExampleHost.StubState("authorized"), endedBefore = ExampleHost.StubState("ended");
 				Assert.Equal("LIC-0001|1002|2024-01-02T09:00:00", stand.Login(SqlLogin + request));
 				Assert.Equal("LIC-0001|1002|2024-01-02T09:00:00", stand.Login(SqlLogin + request));
-				Assert.Equal(authorized, ServiceStand.State("authorized") - authorizedBefore);
-				Assert.Equal(ended, ServiceStand.State("ended") - endedBefore);
+				Assert.Equal(authorized, ExampleHost.StubState("authorized") - authorizedBefore);
+				Assert.Equal(ended, ExampleHost.StubState("ended") - endedBefore);
 			}
 		}
 
@@ -281,11 +272,11 @@ namespace Telvovio.General.WcfService.Tests {
 		public void EndingTheSessionDropsItFromTheCache() {
 			using (ServiceStand stand = new ServiceStand(typeof(LoginService), Sql)) {
 				stand.Login(SqlLogin);
-				int authorized = ServiceStand.State("authorized"), ended = ServiceStand.State("ended");
+				int authorized = ExampleHost.StubState("authorized"), ended = ExampleHost.StubState("ended");
 				stand.Login(SqlLogin + ";Konec");
-				Assert.Equal(ended + 1, ServiceStand.State("ended"));
+				Assert.Equal(ended + 1, ExampleHost.StubState("ended"));
 				stand.Login(SqlLogin);
-				Assert.Equal(authorized + 1, ServiceStand.State("authorized"));
+				Assert.Equal(authorized + 1, ExampleHost.StubState("authorized"));
 			}
 		}
 
@@ -302,15 +293,15 @@ namespace Telvovio.General.WcfService.Tests {
 		[Fact]
 		public void AnonymousSessionsAreCachedUnderTheTicketThatCreateTicketGives() {
 			using (ServiceStand stand = new ServiceStand(typeof(LoginService), Anonymous)) {
-				int authorized = ServiceStand.State("authorized");
+				int authorized = ExampleHost.StubState("authorized");
 				Assert.Equal(AnonymousTicket, stand.Login("Vydat"));
 				stand.Login("");
-				Assert.Equal(authorized + 2, ServiceStand.State("authorized"));
+				Assert.Equal(authorized + 2, ExampleHost.StubState("authorized"));
 				stand.Login("Ticket=" + AnonymousTicket);
 				stand.Login("Ticket=" + AnonymousTicket + ";Konec");
-				Assert.Equal(authorized + 2, ServiceStand.State("authorized"));
+				Assert.Equal(authorized + 2, ExampleHost.StubState("authorized"));
 				stand.Login("Ticket=" + AnonymousTicket);
-				Assert.Equal(authorized + 3, ServiceStand.State("authorized"));
+				Assert.Equal(authorized + 3, ExampleHost.StubState("authorized"));
 			}
 		}
 

@@ -54,10 +54,6 @@ namespace Telvovio.General.WcfService.Tests {
 			return chyba;
 		}
 
-		private static int StubState(string name) {
-			return (int?)XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "etc", "stub-data.xml")).Root.Element("state")?.Attribute(name) ?? 0;
-		}
-
 		[Theory]
 		[InlineData("application/json")]
 		[InlineData("text/plain")]
@@ -98,10 +94,10 @@ namespace Telvovio.General.WcfService.Tests {
 		[Fact]
 		public void WakeUpAndEndSessionNeedNoDataAndGiveNoResult() {
 			using (ExampleHost host = new ExampleHost(Rest)) {
-				int ended = StubState("ended");
+				int ended = ExampleHost.StubState("ended");
 				Assert.Null(Call(host, "Wake-up", "{'GRestHeader':{}}"));
 				Assert.Null(Call(host, "End-session", "{'GRestHeader':{}}"));
-				Assert.Equal(ended + 1, StubState("ended"));
+				Assert.Equal(ended + 1, ExampleHost.StubState("ended"));
 				string[] log = host.NewLogLines();
 				Assert.Single(log, l => l.Contains("\tEND\tWake-up\t"));
 				Assert.Single(log, l => l.Contains("\tEND\tEnd-session\t"));

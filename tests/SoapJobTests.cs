@@ -17,10 +17,6 @@ namespace Telvovio.General.WcfService.Tests {
 		private static readonly XNamespace WsInfo = "urn:telvovio:xrg:ws-info:response";
 		private static readonly XNamespace Price = "urn:telvovio:xrg:example:cena-polozek:response";
 
-		private static int StubState(string name) {
-			return (int?)XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "etc", "stub-data.xml")).Root.Element("state")?.Attribute(name) ?? 0;
-		}
-
 		[Fact]
 		public void HostServesSoapAtTheBaseAddressAndRefusesOtherSchemes() {
 			using (ExampleHost host = new ExampleHost()) {
@@ -74,11 +70,11 @@ namespace Telvovio.General.WcfService.Tests {
 		[Fact]
 		public void WakeUpAndEndSessionAreLoggedAndEndSessionClosesTheSession() {
 			using (ExampleHost host = new ExampleHost()) {
-				int ended = StubState("ended");
+				int ended = ExampleHost.StubState("ended");
 				Assert.Equal(HttpStatusCode.OK, Status(host, "Wake-up"));
-				Assert.Equal(ended, StubState("ended"));
+				Assert.Equal(ended, ExampleHost.StubState("ended"));
 				Assert.Equal(HttpStatusCode.OK, Status(host, "End-session"));
-				Assert.Equal(ended + 1, StubState("ended"));
+				Assert.Equal(ended + 1, ExampleHost.StubState("ended"));
 				string[] log = host.NewLogLines();
 				Assert.Single(log, l => l.Contains("\tBEGIN\tWake-up\t"));
 				Assert.Single(log, l => l.Contains("\tEND\tWake-up\t"));
