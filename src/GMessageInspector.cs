@@ -107,7 +107,14 @@ namespace Telvovio.General.WcfService
           if (userProcess.IsInitialized)
           {
             MessageBuffer responseBuffer = message.CreateBufferedCopy(int.MaxValue);
-            userProcess.WriteResponseToArchive(responseBuffer.CreateMessage());
+            try
+            {
+              userProcess.WriteResponseToArchive(responseBuffer.CreateMessage());
+            }
+            catch (GException)
+            {
+              // The archive that failed above fails again for this fault: the fault is sent unarchived, not lost.
+            }
 
             // send encoded content
             message = responseBuffer.CreateMessage();

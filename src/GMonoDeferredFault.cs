@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
 
 namespace Telvovio.General.WcfService
@@ -9,8 +10,10 @@ namespace Telvovio.General.WcfService
 	/// Mono 6.8 sends no reply for an exception that a message inspector throws (its error chain runs before an
 	/// operation is selected). There the inspector's exception is kept in the operation context and thrown by the
 	/// operation's invoker instead, whose exceptions Mono hands to the error handler's ProvideFault as .NET does.
+	/// Its formatter reads no request then, since the inspector may have consumed the message (e.g. when archiving
+	/// its buffered copy failed).
 	/// </summary>
-	internal class GMonoDeferredFault : IOperationInvoker, IExtension<OperationContext>, IGObject
+	internal class GMonoDeferredFault : IOperationInvoker, IDispatchMessageFormatter, IExtension<OperationContext>, IGObject
 	{
 		/// <summary>
 		/// True when running on Mono.
@@ -18,11 +21,13 @@ namespace Telvovio.General.WcfService
 		internal static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
 
 		private readonly IOperationInvoker m_oInvoker;
+		private readonly IDispatchMessageFormatter m_oFormatter;
 		private readonly Exception m_oException;
 
-		private GMonoDeferredFault(IOperationInvoker invoker, Exception exception)
+		private GMonoDeferredFault(IOperationInvoker invoker, IDispatchMessageFormatter formatter, Exception exception)
 		{
 			m_oInvoker = invoker;
+			m_oFormatter = formatter;
 			m_oException = exception;
 		}
 
@@ -31,19 +36,37 @@ namespace Telvovio.General.WcfService
 		/// </summary>
 		internal static void Defer(Exception exception)
 		{
-			OperationContext.Current.Extensions.Add(new GMonoDeferredFault(null, exception));
+			OperationContext.Current.Extensions.Add(new GMonoDeferredFault(null, null, exception));
 		}
 
 		/// <summary>
-		/// Puts a deferring invoker before every operation's invoker of the dispatcher.
+		/// Puts a deferring invoker and formatter before every operation's invoker and formatter of the dispatcher.
 		/// </summary>
 		internal static void Install(DispatchRuntime dispatchRuntime)
 		{
 			foreach (DispatchOperation operation in dispatchRuntime.Operations)
 			{
-				operation.Invoker = new GMonoDeferredFault(operation.Invoker, null);
+				GMonoDeferredFault deferring = new GMonoDeferredFault(operation.Invoker, operation.Formatter, null);
+				operation.Invoker = deferring;
+				operation.Formatter = deferring;
 			}
 		}
+
+		/// <summary>
+		/// Reads the request's parameters, unless an exception of the call is deferred.
+		/// </summary>
+		public void DeserializeRequest(Message message, object[] parameters)
+		{
+			if (OperationContext.Current?.Extensions.Find<GMonoDeferredFault>() == null)
+			{
+				m_oFormatter.DeserializeRequest(message, parameters);
+			}
+		}
+
+		/// <summary>
+		/// As the operation's formatter.
+		/// </summary>
+		public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result) { return m_oFormatter.SerializeReply(messageVersion, parameters, result); }
 
 		/// <summary>
 		/// Throws the deferred exception of the call, as an operation's exception; else invokes the operation.

@@ -1875,6 +1875,13 @@ namespace Telvovio.General.WcfService
 		{
 			try
 			{
+				// Setting Archive-blob-endpoint points the archive at another blob service (e.g. Azurite)
+				string blobEndpoint = Configuration.GetParameter("Archive-blob-endpoint");
+				if (blobEndpoint != string.Empty)
+				{
+					return CloudStorageAccount.Parse(string.Format("AccountName={0};AccountKey={1};BlobEndpoint={2}", AzureStorageAccountName, AzureStorageAccountKey, blobEndpoint)).CreateCloudBlobClient();
+				}
+
 				return CloudStorageAccount.Parse(string.Format("DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1};EndpointSuffix=core.windows.net", AzureStorageAccountName, AzureStorageAccountKey)).CreateCloudBlobClient();
 			}
 			catch (Exception exception)
