@@ -19,7 +19,7 @@ namespace Telvovio.General.WcfService.Tests {
 		private const string Rest = "Rest-mode=true";
 		private const string WsInfoHeader = "'GRestHeader':{'RequestName':'Xrg','RequestNamespace':'urn:telvovio:xrg:ws-info:request'}";
 		private const string PriceHeader = "'GRestHeader':{'RequestName':'Xrg','RequestNamespace':'urn:telvovio:xrg:example:cena-polozek:request'}";
-		private const string PriceRequest = "{" + PriceHeader + ",'Xrg':{'Atribut_Xrg_IxsExt':'ANONEXT00001','Polozka':[{'Kod':'A-100','Mnozstvi':'2'},{'Kod':'{0}','Mnozstvi':'5'}]}}";
+		internal const string PriceRequest = "{" + PriceHeader + ",'Xrg':{'Atribut_Xrg_IxsExt':'ANONEXT00001','Polozka':[{'Kod':'A-100','Mnozstvi':'2'},{'Kod':'{0}','Mnozstvi':'5'}]}}";
 		private static readonly HttpClient s_oClient = new HttpClient();
 
 		/// <summary>Posts (or sends with another method) a JSON text ('…' for "…") to json/&lt;operation&gt;; returns the reply's JSON as XML, or null without a body.</summary>
@@ -34,7 +34,7 @@ namespace Telvovio.General.WcfService.Tests {
 		}
 
 		/// <summary>Posts a call that must succeed.</summary>
-		private static XElement Call(ExampleHost host, string operation, string json) {
+		internal static XElement Call(ExampleHost host, string operation, string json) {
 			XElement reply = Send(host, operation, json, out HttpResponseMessage response);
 			Assert.True(response.StatusCode == HttpStatusCode.OK, reply?.ToString());
 			return reply;
