@@ -2,14 +2,22 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.IdentityModel.Claims;
+using System.IdentityModel.Policy;
+using System.IdentityModel.Selectors;
+using System.IdentityModel.Tokens;
 using System.Net.Http;
 using System.Runtime.Caching;
+using System.Security.Cryptography;
 using System.ServiceModel;
 using System.ServiceModel.Description;
+using System.ServiceModel.Security;
+using System.ServiceModel.Security.Tokens;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using Telvovio.General.ApplicationInterface;
+using Telvovio.General.WcfInterface;
 using Xunit;
 
 namespace Telvovio.General.WcfService.Tests {
@@ -336,6 +344,35 @@ namespace Telvovio.General.WcfService.Tests {
 					Assert.Equal(force ? 0 : 1, stand.Host.Description.Endpoints.Count);
 				}
 			}
+		}
+	
+
+		[Fact]
+		public void SoapDigestTokensAreReadAndAuthenticatedAndPlainTokensGoToTheValidator() {
+			const string Wsse = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
+			const string Profile = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0";
+			string nonce = Convert.ToBase64String(Guid.NewGuid().ToByteArray()), created = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+			string digest;
+			using (SHA1 sha1 = SHA1.Create())
+				digest = Convert.ToBase64String(sha1.ComputeHash(Convert.FromBase64String(nonce).Concat(Encoding.UTF8.GetBytes(created + "Demo.1234")).ToArray()));
+			string Token(string type, string password) => $"<wsse:UsernameToken xmlns:wsse=\"{Wsse}\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" wsu:Id=\"t1\">"
+				+ $"<wsse:Username>demo</wsse:Username><wsse:Password Type=\"{Profile}#{type}\">{password}</wsse:Password>"
+				+ (type == "PasswordDigest" ? $"<wsse:Nonce>{nonce}</wsse:Nonce><wsu:Created>{created}</wsu:Created>" : "") + "</wsse:UsernameToken>";
+			GPasswordDigestCredentials credentials = new GPasswordDigestCredentials();
+			SecurityTokenManager manager = credentials.CreateSecurityTokenManager();
+			SecurityTokenSerializer serializer = manager.CreateSecurityTokenSerializer(MessageSecurityVersion.Default.SecurityTokenVersion);
+
+			GPasswordDigestToken token = Assert.IsType<GPasswordDigestToken>(serializer.ReadToken(XmlReader.Create(new StringReader(Token("PasswordDigest", digest))), null));
+			Assert.True(token.ValidatePassword("Demo.1234"));
+			Assert.False(token.ValidatePassword("Demo.12345"));
+			SecurityTokenAuthenticator authenticator = manager.CreateSecurityTokenAuthenticator(new RecipientServiceModelSecurityTokenRequirement { TokenType = GPasswordDigestToken.TokenType }, out SecurityTokenResolver resolver);
+			IAuthorizationPolicy policy = Assert.IsType<GPasswordDigestAuthorizationPolicy>(authenticator.ValidateToken(token).Single());
+			AuthorizationContext context = AuthorizationContext.CreateDefaultAuthorizationContext(new[] { policy });
+			Assert.Equal("demo", context.ClaimSets.SelectMany(c => c.FindClaims(ClaimTypes.Name, Rights.PossessProperty)).Single().Resource);
+
+			UserNameSecurityToken plain = Assert.IsType<UserNameSecurityToken>(serializer.ReadToken(XmlReader.Create(new StringReader(Token("PasswordText", "Demo.1234"))), null));
+			Assert.Equal(new[] { "demo", "Demo.1234" }, new[] { plain.UserName, plain.Password });
+			Assert.IsType<GUserNamePasswordValidator>(credentials.UserNameAuthentication.CustomUserNamePasswordValidator).Validate(plain.UserName, plain.Password);
 		}
 	}
 }
