@@ -32,6 +32,11 @@ namespace Telvovio.General.WcfService
 		}
 
 		/// <summary>
+		/// The deferred exception's holder of the current call, or null.
+		/// </summary>
+		private static GMonoDeferredFault Deferred => OperationContext.Current?.Extensions.Find<GMonoDeferredFault>();
+
+		/// <summary>
 		/// Keeps the exception of the current call for the invoker.
 		/// </summary>
 		internal static void Defer(Exception exception)
@@ -57,7 +62,7 @@ namespace Telvovio.General.WcfService
 		/// </summary>
 		public void DeserializeRequest(Message message, object[] parameters)
 		{
-			if (OperationContext.Current?.Extensions.Find<GMonoDeferredFault>() == null)
+			if (Deferred == null)
 			{
 				m_oFormatter.DeserializeRequest(message, parameters);
 			}
@@ -73,7 +78,7 @@ namespace Telvovio.General.WcfService
 		/// </summary>
 		public object Invoke(object instance, object[] inputs, out object[] outputs)
 		{
-			GMonoDeferredFault deferred = OperationContext.Current?.Extensions.Find<GMonoDeferredFault>();
+			GMonoDeferredFault deferred = Deferred;
 			if (deferred != null)
 			{
 				throw new TargetInvocationException(deferred.m_oException);

@@ -19,7 +19,6 @@ namespace Telvovio.General.WcfService.Tests {
 	/// </summary>
 	public class AzureArchiveTests {
 		private const string Account = "xrgarchive";
-		private const string PriceRequest = "<Xrg xmlns=\"urn:telvovio:xrg:example:cena-polozek:request\"><Polozka><Kod>A-100</Kod><Mnozstvi>2</Mnozstvi></Polozka><Polozka><Kod>{0}</Kod><Mnozstvi>5</Mnozstvi></Polozka></Xrg>";
 		private const string NamePattern = @"^XRGEXA01\.Cena-polozek\.\d{6}\.\d{6}\.\d{3}\.";
 		// The container that Archive-container-name names, and the one its blobs move to once the ixsExt is known.
 		private const string Container = "xrg-archive";
@@ -78,8 +77,8 @@ namespace Telvovio.General.WcfService.Tests {
 		public void SoapRequestsResponsesAndFaultsBecomeBlobsOfTheIxsExtContainer() {
 			using (Azurite azurite = new Azurite(s_sStubKey)) {
 				using (ExampleHost host = new ExampleHost(azurite.Settings())) {
-					host.Call("Cena-polozek", string.Format(PriceRequest, "C-300"));
-					host.Fault("Cena-polozek", string.Format(PriceRequest, "X-1"));
+					host.Call("Cena-polozek", string.Format(SoapJobTests.PriceRequest, "C-300"));
+					host.Fault("Cena-polozek", string.Format(SoapJobTests.PriceRequest, "X-1"));
 				}
 				string[] names = azurite.BlobNames(IxsExtContainer);
 				Assert.Equal(4, names.Length);
@@ -91,7 +90,7 @@ namespace Telvovio.General.WcfService.Tests {
 
 				// raw data: the factory keeps the request in a temporary file, which is moved into the container as sent
 				using (ExampleHost host = new ExampleHost(azurite.Settings("Archive-raw-data=true", "Archive-account-key=factory-only"))) {
-					host.Call("Cena-polozek", string.Format(PriceRequest, "C-300").Replace("<Polozka>", "<!-- raw -->  <Polozka>"));
+					host.Call("Cena-polozek", string.Format(SoapJobTests.PriceRequest, "C-300").Replace("<Polozka>", "<!-- raw -->  <Polozka>"));
 				}
 				string[] raw = azurite.BlobNames(IxsExtContainer).Except(names).ToArray();
 				Assert.Equal(2, raw.Length);
@@ -118,7 +117,7 @@ namespace Telvovio.General.WcfService.Tests {
 		public void WrongAccountKeyComesBackAsTheArchiveFault() {
 			using (Azurite azurite = new Azurite(Convert.ToBase64String(Encoding.UTF8.GetBytes("another-key"))))
 			using (ExampleHost host = new ExampleHost(azurite.Settings())) {
-				XElement fault = host.Fault("Cena-polozek", string.Format(PriceRequest, "C-300"));
+				XElement fault = host.Fault("Cena-polozek", string.Format(SoapJobTests.PriceRequest, "C-300"));
 				Assert.Equal("23200006", (string)fault.Descendants(ExampleHost.Chyba + "Kod").Single());
 				Assert.Contains("23200158", (string)fault.Element("faultstring"));
 			}

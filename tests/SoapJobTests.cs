@@ -13,7 +13,7 @@ namespace Telvovio.General.WcfService.Tests {
 	/// </summary>
 	public class SoapJobTests {
 		private const string WsInfoRequest = "<Xrg xmlns=\"urn:telvovio:xrg:ws-info:request\"><Ws-info><Typ-pozadavku>{0}</Typ-pozadavku></Ws-info></Xrg>";
-		private const string PriceRequest = "<Xrg xmlns=\"urn:telvovio:xrg:example:cena-polozek:request\"><Polozka><Kod>A-100</Kod><Mnozstvi>2</Mnozstvi></Polozka><Polozka><Kod>{0}</Kod><Mnozstvi>5</Mnozstvi></Polozka></Xrg>";
+		internal const string PriceRequest = "<Xrg xmlns=\"urn:telvovio:xrg:example:cena-polozek:request\"><Polozka><Kod>A-100</Kod><Mnozstvi>2</Mnozstvi></Polozka><Polozka><Kod>{0}</Kod><Mnozstvi>5</Mnozstvi></Polozka></Xrg>";
 		private static readonly XNamespace WsInfo = "urn:telvovio:xrg:ws-info:response";
 		private static readonly XNamespace Price = "urn:telvovio:xrg:example:cena-polozek:response";
 
