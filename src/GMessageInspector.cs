@@ -251,7 +251,7 @@ namespace Telvovio.General.WcfService
           httpResponse.SuppressEntityBody = true;
           httpResponse.StatusCode = HttpStatusCode.OK;
           httpResponse.Headers.Add("Access-Control-Allow-Headers", corsPreflight.RequestHeaders);
-          httpResponse.Headers.Add("Access-Control-Request-Method", "POST,GET,PUT,DELETE,OPTIONS");
+          httpResponse.Headers.Add("Access-Control-Allow-Methods", "POST,GET,PUT,DELETE,OPTIONS");
           httpResponse.Headers.Add("Access-Control-Allow-Origin", "*");
           return true;
         }

@@ -21,6 +21,14 @@ namespace Telvovio.General.WcfService
 		}
 
 		/// <summary>
+		/// Copie un sous-système d'authentification avec ses paramètres.
+		/// </summary>
+		/// <param name="other">Sous-système copié.</param>
+		protected GPasswordDigestCredentials(GPasswordDigestCredentials other) : base(other)
+		{
+		}
+
+		/// <summary>
 		/// Crée un gestionnaire de jeton à partir du sous-système d'authentification associé.
 		/// </summary>
 		/// <returns>Gestionnaire créé.</returns>
@@ -35,7 +43,7 @@ namespace Telvovio.General.WcfService
 		/// <returns>Sous-système cloné.</returns>
 		protected override ServiceCredentials CloneCore()
 		{
-			return new GPasswordDigestCredentials();
+			return new GPasswordDigestCredentials(this);
 		}
 	}
 }

@@ -2658,21 +2658,18 @@ namespace Telvovio.General.WcfService
 							navigator = navigator.SelectSingleNode(Soap12HeaderXPath);
 						}
 					}
-					if (navigator != null)
+					if (navigator != null && GCredentialsMessageHeader.Find(navigator, out string user, out string token))
 					{
-						if (GCredentialsMessageHeader.Find(navigator, out string user, out string token))
-                        {
-                            IGTotpSupport totpSupport = CreateObject(typeof(IGTotpSupport)) as IGTotpSupport;
-                            bool accessGranted = totpSupport.VerifyApplicationTrust(user, token);
-							if (!accessGranted)
-							{
-								throw new GAccessDeniedException(23200149, 23200149, ThisAssembly);
-							}
+						IGTotpSupport totpSupport = CreateObject(typeof(IGTotpSupport)) as IGTotpSupport;
+						bool accessGranted = totpSupport.VerifyApplicationTrust(user, token);
+						if (!accessGranted)
+						{
+							throw new GAccessDeniedException(23200149, 23200149, ThisAssembly);
 						}
-						else if (!MethodName.In("Wake-up", "Ws-info"))
-                        {
-							throw new GAccessDeniedException(23200151, 23200151, ThisAssembly); // Pokud není hlavička a pokus o nějakou službu, přes kterou nelze jen otestovat dostupnost
-						}
+					}
+					else if (!MethodName.In("Wake-up", "Ws-info"))
+					{
+						throw new GAccessDeniedException(23200151, 23200151, ThisAssembly); // Pokud není hlavička a pokus o nějakou službu, přes kterou nelze jen otestovat dostupnost
 					}
 				}
 			}
@@ -3085,10 +3082,7 @@ namespace Telvovio.General.WcfService
 						}
 						break;
 					default:
-						if (normalize)
-						{
-							element = parent.OwnerDocument.CreateElement(name, RequestNamespace);
-						}
+						element = parent.OwnerDocument.CreateElement(name, RequestNamespace);
 						AddRestRequestAttributtes(element, navigator, true);
 						element.InnerText = navigator.Value;
 						parent.AppendChild(element);

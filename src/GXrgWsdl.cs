@@ -99,18 +99,21 @@ namespace Telvovio.General.WcfService
 
         GXrgWsdl.NLog.Trace($"Wsdl.ashx - create  url:{address}  xsdImport:{importSchemas}  xsdPath:{schemasPath}  xsdUrl:{schemasUrl}");
 
-        SetCommonProperties(address, importSchemas, schemasPath, schemasUrl);
-        SetInvisibleOperations(contract);
+        lock (GXrgWsdl.m_coStaticLock)
+        {
+          SetCommonProperties(address, importSchemas, schemasPath, schemasUrl);
+          SetInvisibleOperations(contract);
 
-        if (string.Compare(address.Scheme, "https", true) == 0)
-        {
-          if (GXrgWsdl.HttpsWsdl == null)
-            GXrgWsdl.HttpsWsdl = GetWsdl(address, contract);
-        }
-        else
-        {
-          if (GXrgWsdl.HttpWsdl == null)
-            GXrgWsdl.HttpWsdl = GetWsdl(address, contract);
+          if (string.Compare(address.Scheme, "https", true) == 0)
+          {
+            if (GXrgWsdl.HttpsWsdl == null)
+              GXrgWsdl.HttpsWsdl = GetWsdl(address, contract);
+          }
+          else
+          {
+            if (GXrgWsdl.HttpWsdl == null)
+              GXrgWsdl.HttpWsdl = GetWsdl(address, contract);
+          }
         }
       }
       catch (Exception e)
@@ -401,7 +404,9 @@ namespace Telvovio.General.WcfService
 
         if (svcFiles != null && svcFiles.Length > 0)
         {
-          Uri serviceUrl = new Uri(context.Request.Url.ToString().Substring(0, context.Request.Url.ToString().LastIndexOf('/') + 1) + Path.GetFileName(svcFiles[0]), UriKind.Absolute);
+          // The host of the request's Url is the client's Host header: the service is asked for on this machine.
+          string requestUrl = new UriBuilder(context.Request.Url) { Host = "localhost" }.Uri.ToString();
+          Uri serviceUrl = new Uri(requestUrl.Substring(0, requestUrl.LastIndexOf('/') + 1) + Path.GetFileName(svcFiles[0]), UriKind.Absolute);
           this.InitializeWsdl(serviceUrl.ToString());
         }
       }
@@ -422,7 +427,7 @@ namespace Telvovio.General.WcfService
         HttpWebRequest request = (HttpWebRequest)GHttpClientFactory.Current.CreateWebRequest(url, null);
         request.Method = "GET";
 
-        request.GetResponse();
+        request.GetResponse().Close();
       }
       catch (Exception e)
       {
@@ -537,10 +542,10 @@ namespace Telvovio.General.WcfService
           request.Timeout = 5000;
 
           HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-          response.Close();
 
           GXrgWsdl.ImportSchemas = response.StatusCode == HttpStatusCode.OK;
           if (!GXrgWsdl.ImportSchemas) GXrgWsdl.NLog.Error($"Wsdl.ashx - xsd accessing error  url:{GXrgWsdl.SchemasUrl + file}  code:{response.StatusCode}");
+          response.Close();
         }
       }
       catch (Exception e)

@@ -359,6 +359,9 @@ namespace Telvovio.General.WcfService.Tests {
 				+ $"<wsse:Username>demo</wsse:Username><wsse:Password Type=\"{Profile}#{type}\">{password}</wsse:Password>"
 				+ (type == "PasswordDigest" ? $"<wsse:Nonce>{nonce}</wsse:Nonce><wsu:Created>{created}</wsu:Created>" : "") + "</wsse:UsernameToken>";
 			GPasswordDigestCredentials credentials = new GPasswordDigestCredentials();
+			// the runtime works on a clone, which keeps the configured settings
+			credentials.ClientCertificate.Authentication.CertificateValidationMode = X509CertificateValidationMode.None;
+			Assert.Equal(X509CertificateValidationMode.None, Assert.IsType<GPasswordDigestCredentials>(credentials.Clone()).ClientCertificate.Authentication.CertificateValidationMode);
 			SecurityTokenManager manager = credentials.CreateSecurityTokenManager();
 			SecurityTokenSerializer serializer = manager.CreateSecurityTokenSerializer(MessageSecurityVersion.Default.SecurityTokenVersion);
 

@@ -85,6 +85,9 @@ namespace Telvovio.General.WcfService.Tests {
 				// one row as an object, not an array
 				XElement rows = Call(host, "Cena-polozek", "{" + PriceHeader + ",'Xrg':{'Polozka':{'Kod':'B-200','Mnozstvi':'1'}}}").Element("Xrg").Element("Polozka");
 				Assert.Equal("40", (string)rows.Element("item").Element("Celkem"));
+				// a root other than Xrg keeps its members' names; their plain values become elements too
+				rows = Call(host, "Cena-polozek", "{" + PriceHeader.Replace("'Xrg'", "'Cenik'") + ",'Cenik':{'Polozka':{'Kod':'B-200','Mnozstvi':'2'}}}").Element("Xrg").Element("Polozka");
+				Assert.Equal("80", (string)rows.Element("item").Element("Celkem"));
 				// the root's attribute member is the ixsExt attribute that the service checks
 				XElement chyba = Fault(host, "Cena-polozek", PriceRequest.Replace("{0}", "C-300").Replace("ANONEXT00001", "NEZNAMY"), HttpStatusCode.BadRequest, "Client");
 				Assert.Contains("23200129", (string)chyba.Parent.Parent.Element("faultstring"));
@@ -134,7 +137,7 @@ namespace Telvovio.General.WcfService.Tests {
 					Assert.Null(Send(host, operation, null, out response, origin: "http://127.0.0.1:8000", method: HttpMethod.Options));
 					Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 					Assert.Equal("content-type,x-test", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
-					Assert.Equal("POST,GET,PUT,DELETE,OPTIONS", response.Headers.GetValues("Access-Control-Request-Method").Single());
+					Assert.Equal("POST,GET,PUT,DELETE,OPTIONS", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
 					Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
 				}
 				Assert.Equal(log, host.NewLogLines());

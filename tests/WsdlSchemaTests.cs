@@ -166,6 +166,22 @@ namespace Telvovio.General.WcfService.Tests {
 		[Fact]
 		public void WsdlAshxGivesTheWsdlOfTheContractWithoutInvisibleOperationsAndTheHostPointsItsMetadataAtIt() {
 			ResetWsdl();
+			// Before any WSDL, wsdl.ashx asks for the .svc beside it on this machine, not on the host that the request names.
+			string svc = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xrgtest.svc"), other = $"http://127.0.0.2:{NextPort()}/";
+			int asked = 0;
+			using (HttpListener listener = new HttpListener()) {
+				listener.Prefixes.Add(other);
+				listener.Start();
+				listener.BeginGetContext(r => { Interlocked.Increment(ref asked); listener.EndGetContext(r).Response.Close(); }, null);
+				File.WriteAllText(svc, "");
+				try {
+					Assert.ThrowsAny<Exception>(() => ((IHttpHandler)new GXrgWsdl()).ProcessRequest(new HttpContext(new HttpRequest("wsdl.ashx", other + "wsdl.ashx", ""), new HttpResponse(new StringWriter()))));
+				}
+				finally {
+					File.Delete(svc);
+				}
+				Assert.Equal(0, asked);
+			}
 			using (TestHost host = new TestHost()) {
 				Assert.Equal(host.Url.Replace("xrgtest.svc", "wsdl.ashx"), host.Host.Description.Behaviors.Find<ServiceMetadataBehavior>().ExternalMetadataLocation.ToString());
 				XDocument wsdl = host.Wsdl();
