@@ -172,7 +172,7 @@ namespace Telvovio.General.WcfService.Tests {
 			using (HttpListener listener = new HttpListener()) {
 				listener.Prefixes.Add(other);
 				listener.Start();
-				listener.BeginGetContext(r => { Interlocked.Increment(ref asked); listener.EndGetContext(r).Response.Close(); }, null);
+				Task.Run(() => { HttpListenerContext context = listener.GetContext(); Interlocked.Increment(ref asked); context.Response.Close(); });
 				File.WriteAllText(svc, "");
 				try {
 					Assert.ThrowsAny<Exception>(() => ((IHttpHandler)new GXrgWsdl()).ProcessRequest(new HttpContext(new HttpRequest("wsdl.ashx", other + "wsdl.ashx", ""), new HttpResponse(new StringWriter()))));
