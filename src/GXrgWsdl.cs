@@ -244,7 +244,7 @@ namespace Telvovio.General.WcfService
       {
         GXrgWsdl.InvisibleOperations = new List<string>();
         foreach (MethodInfo method in contract.ContractType.GetMethods())
-          if (Attribute.GetCustomAttribute(method, typeof(CategoryAttribute)) is CategoryAttribute attribute1 && attribute1.Category == "WsdlInvisible")
+          if (Attribute.GetCustomAttribute(method, typeof(CategoryAttribute)) is CategoryAttribute attribute && attribute.Category == "WsdlInvisible")
           {
             string name = (Attribute.GetCustomAttribute(method, typeof(OperationContractAttribute)) as OperationContractAttribute)?.Name;
             if (name != null && (name = name.Trim()) != string.Empty)
@@ -269,7 +269,7 @@ namespace Telvovio.General.WcfService
 
           foreach (OperationDescription operation in contract.Operations)
             if (!InvisibleOperations.Contains(operation.Name))
-              if (GetOperatioMessages(operation, out MessageDescription inputMessage, out MessageDescription outputMessage))
+              if (GetOperationMessages(operation, out MessageDescription inputMessage, out MessageDescription outputMessage))
               {
                 CreateSchemaElement(operation.Name, inputMessage);
                 CreateMessage(operation.Name, inputMessage);
@@ -310,7 +310,7 @@ namespace Telvovio.General.WcfService
       GXrgWsdl.SetAttribute("/wsdl:definitions/wsdl:service/wsdl:port/soap:address/@location", url);
     }
 
-    private static bool GetOperatioMessages(OperationDescription operation, out MessageDescription inputMessage, out MessageDescription outputMessage)
+    private static bool GetOperationMessages(OperationDescription operation, out MessageDescription inputMessage, out MessageDescription outputMessage)
     {
       inputMessage = null;
       outputMessage = null;
