@@ -22,17 +22,17 @@ namespace Telvovio.General.WcfService {
 		private const int CREATE_SERVICE_CREATEHOST_FAILED = 23200034;
 		private const int INIT_SERVICE_CLSNAME_INVALID = 23200035;
 		private const int INIT_SERVICE_CLSNAME_NOTGORDIC = 23200036;
-		private const int INIT_SERVICE_LOAD_ASSIMBLY_FAILED = 23200037;
+		private const int INIT_SERVICE_LOAD_ASSEMBLY_FAILED = 23200037;
 		private const int INIT_SERVICE_GET_SERVICE_TYPE_FAILED = 23200038;
-		private const int INIT_SERVICE_GET_INTEFACE_FAIED = 23200039;
+		private const int INIT_SERVICE_GET_INTERFACE_FAILED = 23200039;
 		private const int INIT_SERVICE_FAZE_FAILED = 23200040;
 		private const int INIT_SERVICE_FAILED = 23200041;
 		private const int READ_ETC_CONFIG_NOT_FOUND = 23200042;
 		private const int TEMP_DIR_NOT_FOUND = 23200146;
 		private const int CONFIGURE_SECURITY_FAILED = 23200109;
 		private const int CREATE_ENDPOINT_FAILED = 23200110;
-		private const int GET_WSDL_URI_FAILD = 23200140;
-		private const int GET_SOAP_BINDING_FAIED = 23200111;
+		private const int GET_WSDL_URI_FAILED = 23200140;
+		private const int GET_SOAP_BINDING_FAILED = 23200111;
 		private const int WSDL_ACCESS_FAILED = 23200154;
 		private const int CREATE_REST_BINDING_FAILED = 23200087;
 		private const int GET_REST_BINDING_FAILED = 23200088;
@@ -376,23 +376,23 @@ namespace Telvovio.General.WcfService {
 // サービスアセンブリのロード
 				int nLastIndex = ServiceClassName.LastIndexOf('.');
 				Assembly serviceAssembly = Assembly.Load(ServiceClassName.Substring(0, nLastIndex));
-				if (serviceAssembly == (Assembly)null) {
-					throw new GException(INIT_SERVICE_LOAD_ASSIMBLY_FAILED, ThisAssembly, serviceAssembly);
+				if (serviceAssembly == null) {
+					throw new GException(INIT_SERVICE_LOAD_ASSEMBLY_FAILED, ThisAssembly, serviceAssembly);
 				}
 // サービス型(Type)の取得
 				m_oServiceType = serviceAssembly.GetType(ServiceClassName);
-				if (ServiceType == (Type)null) {
+				if (ServiceType == null) {
 					throw new GException(INIT_SERVICE_GET_SERVICE_TYPE_FAILED, ThisAssembly, ServiceClassName);
 				}
 // サービスインターフェースの確認
 				foreach (Type t in m_oServiceType.GetInterfaces()) {
-					if (t.IsDefined(typeof(ServiceContractAttribute), false) ==true) {
+					if (t.IsDefined(typeof(ServiceContractAttribute), false)) {
 						m_oServiceInterfaceType = t;
 						break;
 					}
 				}
-				if (ServiceInterfaceType == (Type)null) {
-					throw new GException(INIT_SERVICE_GET_INTEFACE_FAIED, ThisAssembly);
+				if (ServiceInterfaceType == null) {
+					throw new GException(INIT_SERVICE_GET_INTERFACE_FAILED, ThisAssembly);
 				}
 // サービスのFaze属性の取得
 				foreach (Attribute a in ServiceType.GetCustomAttributes(typeof(FazeAttribute), true)) {
@@ -546,7 +546,7 @@ namespace Telvovio.General.WcfService {
 					return builder.Uri;
 				}			
 			} catch (Exception ex) {
-				throw new GException(GET_WSDL_URI_FAILD, ThisAssembly, ex);
+				throw new GException(GET_WSDL_URI_FAILED, ThisAssembly, ex);
 			}
 		} //GetWsdlAddress(Uri serviceUri, Uri externalUri)
 		private Binding GetSoapBinding(bool useHttps, bool useMtom) {
@@ -580,7 +580,7 @@ namespace Telvovio.General.WcfService {
 				return binding;
 			} catch (Exception ex) {
 				if (!(ex is GException)) {
-					ex=new GException(GET_SOAP_BINDING_FAIED, ThisAssembly, ex);
+					ex=new GException(GET_SOAP_BINDING_FAILED, ThisAssembly, ex);
 				}
 				throw ex;
 			}
@@ -623,12 +623,12 @@ namespace Telvovio.General.WcfService {
 		} //CreateRestEndpoint(ServiceHost serviceHost, bool useHttps)
 		private Binding GetRestBinding(bool useHttps) {
 			try {
-				WebHttpBinding webHttpBinging = new WebHttpBinding();
+				WebHttpBinding webHttpBinding = new WebHttpBinding();
 // MaxReceivedMessageSizeを設定する
-				webHttpBinging.MaxReceivedMessageSize = GetMaxMessageSize(MaxMessageSize);
+				webHttpBinding.MaxReceivedMessageSize = GetMaxMessageSize(MaxMessageSize);
 // セキュリティの設定
-				ConfigureRestSecurity(webHttpBinging, useHttps);
-				BindingElementCollection bindingElements = webHttpBinging.CreateBindingElements();
+				ConfigureRestSecurity(webHttpBinding, useHttps);
+				BindingElementCollection bindingElements = webHttpBinding.CreateBindingElements();
 // WebMessageEncodingBindingElementをGMessageEncodingBindingElementに変更
 				WebMessageEncodingBindingElement webMessageEncodingElement = bindingElements.Find<WebMessageEncodingBindingElement>();
 				if (webMessageEncodingElement != null) {
