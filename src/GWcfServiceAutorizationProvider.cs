@@ -136,14 +136,14 @@ namespace Telvovio.General.WcfService
 
         public string[] GetAvailableProfiles()
         {
-            string[] avaliableProfiles = GetCacheItem<string[]>(m_csGetAvailableProfiles, m_csProfiles);
-            if (avaliableProfiles == null)
+            string[] availableProfiles = GetCacheItem<string[]>(m_csGetAvailableProfiles, m_csProfiles);
+            if (availableProfiles == null)
             {
-                avaliableProfiles = AuthorizationProvider.GetAvailableProfiles();
-                SetCacheItem(m_csGetAvailableProfiles, m_csProfiles, avaliableProfiles);
+                availableProfiles = AuthorizationProvider.GetAvailableProfiles();
+                SetCacheItem(m_csGetAvailableProfiles, m_csProfiles, availableProfiles);
             }
 
-            return avaliableProfiles;
+            return availableProfiles;
         }
 
         public void GetProfile(string profileName, out GCommon.DatabaseType databaseType, out string database, out string dataSource, out string description, out GCommon.AuthenticationMode authenticationMode, out GCommon.ProviderType providerType, out bool useUnicode, out bool isAzure, out string providerName)

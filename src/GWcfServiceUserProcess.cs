@@ -1773,7 +1773,7 @@ namespace Telvovio.General.WcfService
 					string profile = LoginInfo.Profile.BaseValueTrimmed;
 					if (profile == string.Empty)
                     {
-						profile = FindProfie();
+						profile = FindProfile();
                     }
 					// A per-profile subfolder is used only if it already exists. Otherwise
 					// archives stay in the root folder.
@@ -1901,7 +1901,7 @@ namespace Telvovio.General.WcfService
 
 				if (ArchiveMultitenantMode)
 				{
-					var profile = FindProfie();
+					var profile = FindProfile();
 
 					if (profile != string.Empty)
 					{
@@ -2998,14 +2998,14 @@ namespace Telvovio.General.WcfService
 					// have been parsed (FindRestRequestData runs first) for the namespace to be
 					// set.
 					xmlDocument.AppendChild(xmlDocument.CreateElement(navigator.LocalName, RequestNamespace));
-					AddRestRequestAttributtes(xmlDocument.DocumentElement, navigator, false);
+					AddRestRequestAttributes(xmlDocument.DocumentElement, navigator, false);
 					// A JSON object is rebuilt child by child. Any other JSON type has its text
 					// value parsed as XML markup into the root element.
 					if (navigator.GetAttribute(m_csType, string.Empty) == m_csObject)
                     {
 						bool normalize = (navigator.LocalName == m_csXrg);
 						// Under an Xrg root, members with the attribute prefix are skipped here,
-						// because AddRestRequestAttributtes already turned them into attributes.
+						// because AddRestRequestAttributes already turned them into attributes.
 						XPathNodeIterator iterator = navigator.Select(normalize ? ChildElementsXPath : ChildNodesXPath);
 						if (iterator.Count > 0)
                         {
@@ -3069,7 +3069,7 @@ namespace Telvovio.General.WcfService
 						element = parent.OwnerDocument.CreateElement(name, RequestNamespace);
 						if (normalize)
 						{
-							AddRestRequestAttributtes(element, navigator, true);
+							AddRestRequestAttributes(element, navigator, true);
 						}
 						parent.AppendChild(element);
 						iterator = navigator.Select(normalize ? ChildElementsXPath : ChildNodesXPath);
@@ -3083,7 +3083,7 @@ namespace Telvovio.General.WcfService
 						break;
 					default:
 						element = parent.OwnerDocument.CreateElement(name, RequestNamespace);
-						AddRestRequestAttributtes(element, navigator, true);
+						AddRestRequestAttributes(element, navigator, true);
 						element.InnerText = navigator.Value;
 						parent.AppendChild(element);
 						break;
@@ -3100,7 +3100,7 @@ namespace Telvovio.General.WcfService
 		}
 
 		// Metoda vyhledá a obnoví atributy nalezeného datového prvku v JSON požadavku
-		private void AddRestRequestAttributtes(XmlElement parent, XPathNavigator navigator, bool searchSiblings)
+		private void AddRestRequestAttributes(XmlElement parent, XPathNavigator navigator, bool searchSiblings)
         {
 			try
             {
@@ -3287,7 +3287,7 @@ namespace Telvovio.General.WcfService
 			// result is the empty string.
 			if (availableProfiles != null)
             {
-				string searchProfile = FindProfie();
+				string searchProfile = FindProfile();
 				if (searchProfile == string.Empty)
                 {
 					throw new GException(23200012, ThisAssembly);
@@ -3439,13 +3439,13 @@ namespace Telvovio.General.WcfService
 			{
 				return WebServiceServerLogic.SendError(exception);
 			}
-			catch (Exception exception2)
+			catch (Exception sendException)
             {
-				if (!(exception2 is GException))
+				if (!(sendException is GException))
 				{
-					exception2 = new GException(23200123, ThisAssembly, exception2);
+					sendException = new GException(23200123, ThisAssembly, sendException);
 				}
-				WriteToLog(exception2, true);
+				WriteToLog(sendException, true);
 				return false;
 			}
 		}
@@ -3503,7 +3503,7 @@ namespace Telvovio.General.WcfService
 		/// Metoda vrací profil pro načtení parametrů konfigurace.
 		/// </summary>
 
-		private string FindProfie()
+		private string FindProfile()
         {
 			// An explicit default profile wins. A different profile given in the URL query is
 			// refused rather than overriding it.
@@ -3533,13 +3533,13 @@ namespace Telvovio.General.WcfService
 
 		private string GetProfileFromUrl()
 		{
-			string privateClouds = string.Empty;
+			string urlProfile = string.Empty;
 			if (!string.IsNullOrWhiteSpace(EndpointAddress.Query))
             {
-				privateClouds = HttpUtility.ParseQueryString(EndpointAddress.Query).Get(GApplicationCommon.ProfileQueryString);
-				privateClouds = (privateClouds == null ? string.Empty : privateClouds.Trim());
+				urlProfile = HttpUtility.ParseQueryString(EndpointAddress.Query).Get(GApplicationCommon.ProfileQueryString);
+				urlProfile = (urlProfile == null ? string.Empty : urlProfile.Trim());
 			}
-			return privateClouds;
+			return urlProfile;
 		}
 
 		/// <summary>
